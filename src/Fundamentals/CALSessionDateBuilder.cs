@@ -1,0 +1,17 @@
+using System;
+
+using QuadaRo.MarketData.Common;
+
+namespace QuadaRo.MarketData.Interop.CAL
+{
+    public class SessionQuery
+    {
+        public static string BuildQuery(string symbol)
+        {
+            var cql = String.Format("REQUEST {0},{1} FROM SYMBOL_DATA WHERE {2}=\"{3}\"",
+                                 219, 440, 31, symbol);
+
+            return cql;
+        }
+    }
+}
