@@ -1,4 +1,4 @@
-namespace QuadaRo.MarketData.Interop
+namespace QuadaRo.MarketData.Interop.CAL
 {
 	public enum CALField : int
 	{
@@ -283,12 +283,79 @@ namespace QuadaRo.MarketData.Interop
 		CounterLocaleId = 520,
 		AccountLocaleId = 520,
 		CurrencyCode = 524,
+		Symbol = SymbolName,
+		QuadaRoSymbol = SymbolName,
+		DisplayName = ExchangeListed,
+		LCID = 13,
+		DataFeedLCID = 13,
+		CustomerID = MessageCustomerId,
+		QueryCountryFilter = CountryCode,
+		DataFeedID = DataFeedId,
+		NameExtension = NameExtenstion,
+		Type = SymbolListType,
+		ListID = SymbolListTypeId,
+		ScanningRecord = 36,
+		ScanningIdentifier = 38,
+		ScanningIdentifierName = 39,
+		HotListCriteriaName = 42,
+		HotListCriteriaFormat = 43,
+		ChartTimeStampDays = BarDate,
+		ChartTimeStampSeconds = BarTime,
+		FundamentalGroup = 257,
+		FundamentalAttributes = 272,
+		FundamentalNameEx = 542,
+		FundamentalDescriptionEx = 544,
+		FundamentalGroupEx = 548,
+		Abbreviation = 600,
+		Alias = 601,
+		AskType = 602,
+		Beta = 603,
+		BidType = 604,
+		CQLOptionChainExpirationDateAbove = 605,
+		CQLOptionChainExpirationDateBelow = 606,
+		CQLOptionChainExpirations = 607,
+		CQLOptionChainStrikes = 608,
+		CQLOptionChainStrikesAbove = 609,
+		CQLOptionChainStrikesBelow = 610,
+		ClientLocaleId = 611,
+		DailyHighTime = 612,
+		DailyLastTime = 613,
+		DailyLowTime = 614,
+		DailyOpenTime = 615,
+		DataFeedConnectionStatus = 616,
+		DescriptionEx = 617,
+		ExRight = 618,
+		Filter = 619,
+		FlowNoLongerProducedBySource = 620,
+		HotListCriteriaValue = 621,
+		IndustryCode = 622,
+		IndustryName = 623,
+		MappingFlowStatus = 624,
+		MaxPrice = 625,
+		MinPrice = 626,
+		NewsStorySymbol = 627,
+		OptionChainMask = 628,
+		Optionable = 629,
+		ScanCriteria = 630,
+		ScanFilterCriteria = 631,
+		ScanInternalNumber = 632,
+		ScanOperator = 633,
+		SectionClassCode = 634,
+		SectionClassName = 635,
+		SectorName = 636,
+		ShortDescription = 637,
+		TickSizeTier = 638,
+		TradeType = 639,
+		TurnOver = 640,
+		UnderlyingSymbol = 641,
+		UnitOfTrade = 642,
 		Null = 65535
 	}
 
 	public interface ICALConnectionInterop : System.IDisposable
 	{
 		uint GetNextTransactionIdentifier();
+		uint GetVersion();
 		void StartTransaction(uint id, string query);
 		void StopTransaction(uint transactionId);
 		void SilentConnect();

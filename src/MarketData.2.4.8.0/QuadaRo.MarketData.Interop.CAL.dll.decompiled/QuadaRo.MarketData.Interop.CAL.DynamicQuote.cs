@@ -94,7 +94,7 @@ namespace QuadaRo.MarketData.Interop.CAL
             }
             set
             {
-                this._exRight = BaseQuote.AdjustExRightsTseForRalvolia(value);
+                this._exRight = BaseQuote.AdjustExRightsTseForSometaro(value);
             }
         }
 

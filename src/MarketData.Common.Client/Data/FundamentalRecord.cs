@@ -48,12 +48,14 @@ namespace QuadaRo.MarketData.Common
 
 		public enum TieInClassification : byte
 		{
-			Default
+			Default,
+			Tie
 		}
 
 		public enum OrderOfRights : byte
 		{
-			Default
+			Default,
+			H
 		}
 
 		/// <summary>

@@ -1,22 +1,14 @@
 using System.Collections.Generic;
 
 
-using System.Web;
 
 
-using Framework.Utils;
-using Framework.Utils.AppInfo;
-using Framework.Utils.Configuration;
-using Framework.Utils.Exceptions;
-using Framework.Utils.Logging;
-using Framework.Utils.Environment;
 
 using QuadaRo.MarketData.Common;
 using QuadaRo.MarketData.Interop;
 using QuadaRo.MarketData.Interop.CAL;
 using QuadaRo.MarketData.Interop.CAL.Scanner;
 
-using CAL = QuadaRo.CALServices.Proxy;
 
 namespace QuadaRo.MarketData.Interop.CAL
 {

@@ -11,7 +11,7 @@ using System.Threading;
 using QuadaRo.MarketData.Common;
 using QuadaRo.MarketData.Common.Interfaces;
 using QuadaRo.MarketData.Interop.CAL;
-using QuadaRo.MarketData.Interop.CAL.DataGroup.Types;
+using static QuadaRo.MarketData.Interop.CAL.DataGroup.Types;
 using QuadaRo.MarketData.Interop.CAL.Extensions;
 using QuadaRo.MarketData.Interop.CAL.Scanner;
 using QuadaRo.MarketData.Interop.CALSymbolListProviderExtensions;

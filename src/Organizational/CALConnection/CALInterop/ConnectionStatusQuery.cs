@@ -14,7 +14,7 @@ namespace QuadaRo.MarketData.Interop.CAL
                         "ADVISE {0} FROM FEED_STATUS WHERE {1}=\"{2}\"",
                         (int)CALField.DataFeedConnectionStatus,
                         (int) CALField.DataFeedID,
-                        DataFeedIds.FDCN_DATA_FEED_ID);
+                        (int)DataFeedIds.FDCN_DATA_FEED_ID);
             }
         }
 

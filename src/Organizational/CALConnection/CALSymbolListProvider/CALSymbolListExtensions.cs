@@ -2,7 +2,6 @@ using System;
 using System.Reactive.Linq;
 using QuadaRo.MarketData.Common;
 using QuadaRo.MarketData.Common.Exceptions;
-using QuadaRo.MarketData.Symbols;
 using QuadaRo.MarketData.Interop.CAL;
 using System.Diagnostics.CodeAnalysis;
 

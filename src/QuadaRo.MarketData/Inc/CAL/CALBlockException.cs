@@ -1,6 +1,6 @@
 using System;
 
-using DataGroup.Types;
+using static QuadaRo.MarketData.Interop.CAL.DataGroup.Types;
 
 namespace QuadaRo.MarketData.Interop.CAL
 {

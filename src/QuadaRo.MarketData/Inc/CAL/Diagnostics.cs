@@ -1,8 +1,7 @@
 using System;
 using System.Runtime.InteropServices;
-using DataGroup.Types;
-using Google.ProtocolBuffers;
-using XCAL.Diagnostics.Writer;
+using static QuadaRo.MarketData.Interop.CAL.DataGroup.Types;
+using Google.Protobuf;
 
 namespace QuadaRo.MarketData.Interop.CAL
 {
@@ -16,14 +15,14 @@ namespace QuadaRo.MarketData.Interop.CAL
 
         public static string BlockToText(Block block)
         {
-            return TextFormat.PrintToString(block);
+            return block.ToString();
         }
 
         public static void DumpBlocks(Block data)
         {
             SetConsoleCP(65001); //UTF-8 in DOS Window
             SetConsoleOutputCP(65001); //UTF-8 Code Page
-            var str = TextFormatter.PrintToString(data);
+            var str = data.ToString();
             Console.WriteLine(str);
         }
     }

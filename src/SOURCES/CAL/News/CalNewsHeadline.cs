@@ -1,7 +1,6 @@
 using System.Globalization;
 using System.Text.RegularExpressions;
 using QuadaRo.MarketData.Common;
-using QuadaRo.Utility.DateTimeUtilities;
 using System.Linq;
 using System;
 

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using DataGroup.Types;
+using static QuadaRo.MarketData.Interop.CAL.DataGroup.Types;
 using QuadaRo.MarketData.Common;
 using QuadaRo.MarketData.Interop.CAL.Extensions;
 

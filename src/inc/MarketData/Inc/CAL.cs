@@ -84,7 +84,7 @@ namespace QuadaRo.MarketData.Interop.CAL
                 {
                     query += string.Format(andClause, (int)CALField.Optionable, 1);
                 }
-                if (criteria.Filter != SymbolFilter.None)
+                if (criteria.Filter != LookupFilter.None)
                 {
                     query += string.Format(andClause, (int)CALField.Filter, (int)criteria.Filter);
                 }

@@ -3,8 +3,8 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Reactive.Linq;
-using DataGroup.Types;
-using Google.ProtocolBuffers;
+using static QuadaRo.MarketData.Interop.CAL.DataGroup.Types;
+using Google.Protobuf;
 using QuadaRo.MarketData.Common;
 using QuadaRo.MarketData.Interop.CAL.Extensions;
 using System;
@@ -63,7 +63,7 @@ namespace QuadaRo.MarketData.Interop.CAL
             catch (Exception e)
             {
                 var s = e.Message;
-                s += TextFormat.PrintToString(block);
+                s += block.ToString();
                 throw new ArgumentException(s, e);
             }
 

@@ -6,7 +6,7 @@ using QuadaRo.MarketData.Common;
 using QuadaRo.MarketData.Common.Interfaces;
 using QuadaRo.MarketData.Common.Metrics;
 using QuadaRo.MarketData.Interop.CAL;
-using QuadaRo.MarketData.Interop.CAL.DataGroup.Types;
+using static QuadaRo.MarketData.Interop.CAL.DataGroup.Types;
 using QuadaRo.MarketData.Interop.CAL.Extensions;
 using QuadaRo.MarketData.Interop.CAL.News;
 

@@ -11,7 +11,7 @@ namespace QuadaRo.MarketData.Interop.CAL
         public static void Run()
         {
             LogManager.ResetConfiguration();
-            var uri = new Uri(Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase));
+            var uri = new Uri(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location));
             var logConfig = Path.Combine(uri.LocalPath, "MarketData.Logging.config");
             XmlConfigurator.ConfigureAndWatch(new System.IO.FileInfo(logConfig));
         }
