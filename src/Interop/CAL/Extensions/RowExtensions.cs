@@ -42,6 +42,8 @@ namespace QuadaRo.MarketData.Interop.CAL.Extensions
                 else
                 {
                     value = cell.Value(type);
+                    if (value != null && !type.IsInstanceOfType(value))
+                        value = Convert.ChangeType(value, type);
                 }
                 property.SetValue(symbol, value, null);
             }
