@@ -46,22 +46,74 @@ namespace QuadaRo.MarketData.Stubs
             return (decimal)(DateTime.ParseExact(date, "MM/dd/yyyy", CultureInfo.InvariantCulture) - DataCell.CalEpoch).TotalDays;
         }
 
+        /// <summary>The symbol's orders as history blocks; AddRow brings the real-time ones.</summary>
         private IEnumerable<Block> AnswerLevel2(Query q, out Subscription subscription)
         {
-            subscription = null;
-            return new[] { ErrorBlock(ExtendedTransactionStatus.EX_INVALID_QUERY) };
+            var symbol = q.Param(31);
+            Func<DataRow, bool> ofSymbol = r => Same(r.Text(31), symbol);
+            subscription = new Subscription("NASDAQ_LEVELII", ofSymbol, q.Fields);
+            return HistoryBlocks(Rows("NASDAQ_LEVELII").Where(ofSymbol).Select(r => Project(r, q.Fields)).ToList());
         }
 
+        /// <summary>
+        /// SYMBOL_LIST: the lists themselves (asked with 418), a hot list (633, the scan operator),
+        /// the members of a list (359), or the symbols a search or lookup matches.
+        /// </summary>
         private IEnumerable<Block> AnswerSymbolList(Query q, out Subscription subscription)
         {
             subscription = null;
-            return new[] { ErrorBlock(ExtendedTransactionStatus.EX_INVALID_QUERY) };
+            if (q.Fields.Contains(418))
+                return new[] { MakeBlock(TransactionStatus.Done, Select("SYMBOL_LISTS", q).Select(r => Project(r, q.Fields))) };
+
+            if (q.Param(633) != null)
+            {
+                var members = Members(q.Param(632));
+                Func<IEnumerable<Block>> hotList = () =>
+                {
+                    var kept = members.Where(m => q.Param(631) == null || Keeps(q.Param(631), ScanValues(m.Text(31)), null));
+                    var top = int.Parse(q.Param(630), CultureInfo.InvariantCulture);
+                    return new[] { MakeBlock(TransactionStatus.Done, kept.Take(top).Select(r => Project(r, q.Fields))) };
+                };
+                subscription = new Subscription("SYMBOL_DATA", members.Contains, q.Fields, hotList);
+                return hotList();
+            }
+
+            var rows = q.Param(359) != null ? Members(q.Param(359)) : Select("SYMBOL_DATA", q, LookupMatch(q));
+            subscription = new Subscription("SYMBOL_DATA", rows.Contains, q.Fields);
+            return new[] { MakeBlock(TransactionStatus.Done, rows.Select(r => Project(r, q.Fields)), true) };
         }
 
-        private IEnumerable<Block> AnswerOther(Query q, out Subscription subscription)
+        /// <summary>A symbol matches when it starts with the text (the whole symbol with 258="1"), a description when it starts with the text.</summary>
+        private static Func<uint, string, DataRow, bool> LookupMatch(Query q)
         {
-            subscription = null;
-            return new[] { ErrorBlock(ExtendedTransactionStatus.EX_INVALID_QUERY) };
+            var exact = q.Param(258) == "1";
+            return (field, value, row) =>
+            {
+                var text = row.Text(field);
+                if (text == null) return false;
+                switch (field)
+                {
+                    case 31:
+                    case 641:
+                        return exact ? text == value : text.StartsWith(value, StringComparison.Ordinal);
+                    case 62:
+                        return text.StartsWith(value, StringComparison.OrdinalIgnoreCase);
+                    default:
+                        return Same(text, value);
+                }
+            };
+        }
+
+        /// <summary>The SYMBOL_DATA rows of the symbols a list names in its "members" attribute.</summary>
+        private List<DataRow> Members(string listId)
+        {
+            var list = Rows("SYMBOL_LISTS").FirstOrDefault(r => Same(r.Text(359), listId ?? ""));
+            string members;
+            if (list == null || !list.Attributes.TryGetValue("members", out members))
+                return new List<DataRow>();
+            return members.Split(',')
+                .Select(m => Rows("SYMBOL_DATA").FirstOrDefault(r => r.Text(31) == m.Trim()))
+                .Where(r => r != null).ToList();
         }
     }
 }

@@ -32,6 +32,7 @@ namespace QuadaRo.MarketData.Stubs
         private readonly Dictionary<string, List<DataRow>> _tables;
         private readonly Dictionary<uint, Subscription> _subscriptions = new Dictionary<uint, Subscription>();
         private long _nextId;
+        private uint _answering;
 
         public CalServerStandIn(string dataFile)
         {
@@ -69,6 +70,7 @@ namespace QuadaRo.MarketData.Stubs
             lock (_lock)
             {
                 var q = Query.Parse(query);
+                _answering = id;
                 Subscription subscription;
                 var blocks = Answer(q, out subscription);
                 if (q.Advise && subscription != null)
@@ -209,12 +211,12 @@ namespace QuadaRo.MarketData.Stubs
             return result;
         }
 
-        private static Block MakeBlock(TransactionStatus status, IEnumerable<Row> rows)
+        private static Block MakeBlock(TransactionStatus status, IEnumerable<Row> rows, bool keepEmptyTable = false)
         {
             var block = new Block { Status = (ulong)status };
             var table = new Block.Types.Table();
             table.RowList.AddRange(rows);
-            if (table.RowList.Count > 0)
+            if (table.RowList.Count > 0 || keepEmptyTable)
                 block.TableList.Add(table);
             return block;
         }

@@ -60,7 +60,7 @@ namespace QuadaRo.MarketData.Tests
             using (var s = new StandIn())
             using (var provider = new CALMarketDataProvider(s.Connection))
             {
-                var conversion = Bars(provider.GetBars<ConversionBar>("7203", new BarQueryCriteria(1, ChartResolutionUnit.Daily, startDate: Utc(2, 1), endDate: Utc(3, 10))));
+                var conversion = Bars(provider.GetBars<ConversionBar>("JP:7203", new BarQueryCriteria(1, ChartResolutionUnit.Daily, startDate: Utc(2, 1), endDate: Utc(3, 10))));
                 Assert.Equal(new[] { 0.006650m, 0.006700m }, conversion.Select(b => b.ForexWinFactor));
 
                 var underlying = Bars(provider.GetBars<UnderlyingBar>("MSFT", new BarQueryCriteria(1, ChartResolutionUnit.Daily, startDate: Utc(2, 28, 5), endDate: Utc(3, 10))));

@@ -59,7 +59,7 @@ namespace QuadaRo.MarketData.Tests
                 var queries = new List<string>();
                 using (s.Connection.DebugMessages.Where(m => m.StartsWith("StartTransaction")).Subscribe(queries.Add))
                 {
-                    var quote = provider.GetFullQuote(QuoteCriteria.Create(42, new CultureInfo("ja-JP")), "7203").Single();
+                    var quote = provider.GetFullQuote(QuoteCriteria.Create(42, new CultureInfo("ja-JP")), "JP:7203").Single();
 
                     Assert.Equal("トヨタ自動車", quote.Description);
                     Assert.Equal("JPY", quote.Currency);

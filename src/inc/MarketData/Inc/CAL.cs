@@ -11,7 +11,7 @@ namespace QuadaRo.MarketData.Interop.CAL
     {
         public static string AdviseByListId(string listId, SymbolListType type, System.Globalization.CultureInfo culture)
         {
-            var query = string.Format("ADVISE {0},{1},{2} FROM SYMBOL_LIST WHERE {3}=\"{4}\" AND {5}=\"{6}\"", (int)CALField.DisplayName, (int)CALField.Symbol, culture == null ? (int)CALField.DescriptionEx : (int)CALField.Description, (int)CALField.Type, (int)type, (int)CALField.ListID, listId);
+            var query = string.Format("ADVISE {0},{1},{2} FROM SYMBOL_LIST WHERE {3}=\"{4}\" AND {5}=\"{6}\"", (int)CALField.DisplayName, (int)CALField.Symbol, culture != null ? (int)CALField.DescriptionEx : (int)CALField.Description, (int)CALField.Type, (int)type, (int)CALField.ListID, listId);
             if (culture != null)
                 query += string.Format(" AND {0}=\"{1}\"", (int)CALField.LCID, Common.LocaleId.GetLCID(culture));
             return query;
