@@ -303,6 +303,7 @@ namespace QuadaRo.MarketData.Stubs
             }
             else
             {
+                w.Write(1u);
                 WriteDate(w, DateTime.MinValue);
                 w.Write((ushort)(value == null ? 0 : value.Field));
                 w.Write((ushort)type);
