@@ -102,12 +102,12 @@ namespace QuadaRo.MarketData.Tests
             using (var provider = new CALMarketDataProvider(s.Connection))
             {
                 var offsetQueries = 0;
-                s.Connection.DebugMessages.Where(m => m.Contains("REQUEST 31,440 ") && m.Contains("\"IBM\"")).Subscribe(m => offsetQueries++);
+                s.Connection.DebugMessages.Where(m => m.Contains("REQUEST 31,440 ") && m.Contains("\"MSFTX\"")).Subscribe(m => offsetQueries++);
                 var criteria = new BarQueryCriteria(1, ChartResolutionUnit.Daily, startDate: Utc(2, 1), endDate: Utc(3, 10));
 
-                Assert.Equal(2, Bars(provider.GetBars<PriceBar>("IBM", criteria)).Count);
-                Assert.Equal(2, Bars(provider.GetBars<PriceBar>("IBM", new BarQueryCriteria(1, ChartResolutionUnit.Daily, startDate: Utc(2, 1), endDate: Utc(3, 10)))).Count);
-                Assert.InRange(offsetQueries, 0, 1);
+                Assert.Single(Bars(provider.GetBars<PriceBar>("MSFTX", criteria)));
+                Assert.Single(Bars(provider.GetBars<PriceBar>("MSFTX", new BarQueryCriteria(1, ChartResolutionUnit.Daily, startDate: Utc(2, 1), endDate: Utc(3, 10)))));
+                Assert.Equal(1, offsetQueries);
 
                 Assert.Throws<InvalidInstrumentException>(() => Bars(provider.GetBars<PriceBar>("NOPE", criteria)));
             }
