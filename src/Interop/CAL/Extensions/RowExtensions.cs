@@ -113,14 +113,7 @@ namespace QuadaRo.MarketData.Interop.CAL
         /// </summary>
         public static Dictionary<int, PropertyInfo> BuildFieldLookupDictionary<T>()
         {
-            var lookup = new Dictionary<int, PropertyInfo>();
-            foreach (var prop in typeof(T).GetProperties())
-            {
-                var attribute = Attribute.GetCustomAttribute(prop, typeof(CALFieldAttribute)) as CALFieldAttribute;
-                if (attribute != null)
-                    lookup[(int)attribute.FieldValue] = prop;
-            }
-            return lookup;
+            return News.NewsExtensions.BuildFieldLookupDictionary(typeof(T)).ToDictionary(f => (int)f.Key, f => f.Value);
         }
     }
 }
