@@ -18,18 +18,20 @@ namespace QuadaRo.MarketData.Interop.CAL {
 		/// <param name="sessions">The trading sessions.</param>
 		public static string CqlQuery(BarQueryCriteria queryCriteria, string symbol, TimeSpan exchangeUtcOffset = default(TimeSpan), Sessions sessions = null) {
 			DateTimeFormatInfo _formatInfo = DateTimeFormatInfo.InvariantInfo;
+			DateTime? _startDate = queryCriteria.StartDate;
+			DateTime? _endDate = queryCriteria.EndDate;
 
 			if (queryCriteria.UseSessionTimes == false) {
 				// adjust the query dates by the exchange offset from UTC
-				if (queryCriteria.StartDate.HasValue)
-					queryCriteria.StartDate = queryCriteria.StartDate.Value.Add(exchangeUtcOffset);
-				if (queryCriteria.EndDate.HasValue)
-					queryCriteria.EndDate = queryCriteria.EndDate.Value.Add(exchangeUtcOffset);
+				if (_startDate.HasValue)
+					_startDate = _startDate.Value.Add(exchangeUtcOffset);
+				if (_endDate.HasValue)
+					_endDate = _endDate.Value.Add(exchangeUtcOffset);
 			} else {
-				if (queryCriteria.StartDate.HasValue)
-					queryCriteria.StartDate = queryCriteria.StartDate.Value.Date;
-				if (queryCriteria.EndDate.HasValue)
-					queryCriteria.EndDate = queryCriteria.EndDate.Value.Date;
+				if (_startDate.HasValue)
+					_startDate = _startDate.Value.Date;
+				if (_endDate.HasValue)
+					_endDate = _endDate.Value.Date;
 			}
 
 			const int _barChartFlag = 1;
@@ -60,18 +62,18 @@ namespace QuadaRo.MarketData.Interop.CAL {
 
 			var _fromSymbol = string.Format(@"FROM SYMBOL_DATA WHERE {0}=""{1}""", 31, symbol);
 
-			var _dayStartYear = string.Format(@"AND {0}=""{1}"" ", 478, (queryCriteria.StartDate ?? DateTime.Now).ToString(@"HH:mm:ss", _formatInfo));
-			var _dayEndString = string.Format(@"AND {0}=""{1}"" ", 303, (queryCriteria.EndDate ?? DateTime.Now).ToString(@"HH:mm:ss", _formatInfo));
+			var _dayStartYear = string.Format(@"AND {0}=""{1}"" ", 478, (_startDate ?? DateTime.Now).ToString(@"HH:mm:ss", _formatInfo));
+			var _dayEndString = string.Format(@"AND {0}=""{1}"" ", 303, (_endDate ?? DateTime.Now).ToString(@"HH:mm:ss", _formatInfo));
 
 			string _barsBackString = null;
 			string _query;
 			if (queryCriteria.BarsBack != null || queryCriteria.DaysBack != null) {
 				_barsBackString = string.Format(@"{0}=""{1}""", (queryCriteria.BarsBack != null) ? 275 : 274, queryCriteria.BarsBack ?? queryCriteria.DaysBack);
-				_query = string.Format("{0} {1} {2} AND {3}=\"{4}\" {5}AND {6} AND {7}", queryCriteria.EndDate == null ? @"ADVISE" : @"REQUEST", _tsChart, _fromSymbol, 228, (queryCriteria.EndDate ?? DateTime.Now).ToString(@"MM/dd/yyyy", _formatInfo), queryCriteria.UseQueryTimes ? _dayEndString : "", _barsBackString, GetCommonChartQueryFields());
-			} else if (queryCriteria.EndDate != null)
-				_query = string.Format(@"REQUEST {0} {1} AND {2}=""{3}"" {4}AND {5}=""{6}"" {7}AND {8}", _tsChart, _fromSymbol, 276, queryCriteria.StartDate.Value.ToString(@"MM/dd/yyyy", _formatInfo), queryCriteria.UseQueryTimes ? _dayStartYear : "", 228, queryCriteria.EndDate.Value.ToString(@"MM/dd/yyyy", _formatInfo), queryCriteria.UseQueryTimes ? _dayEndString : "", GetCommonChartQueryFields());
+				_query = string.Format("{0} {1} {2} AND {3}=\"{4}\" {5}AND {6} AND {7}", _endDate == null ? @"ADVISE" : @"REQUEST", _tsChart, _fromSymbol, 228, (_endDate ?? DateTime.Now).ToString(@"MM/dd/yyyy", _formatInfo), queryCriteria.UseQueryTimes ? _dayEndString : "", _barsBackString, GetCommonChartQueryFields());
+			} else if (_endDate != null)
+				_query = string.Format(@"REQUEST {0} {1} AND {2}=""{3}"" {4}AND {5}=""{6}"" {7}AND {8}", _tsChart, _fromSymbol, 276, _startDate.Value.ToString(@"MM/dd/yyyy", _formatInfo), queryCriteria.UseQueryTimes ? _dayStartYear : "", 228, _endDate.Value.ToString(@"MM/dd/yyyy", _formatInfo), queryCriteria.UseQueryTimes ? _dayEndString : "", GetCommonChartQueryFields());
 			else
-				_query = string.Format(@"ADVISE {0} {1} AND {2}=""{3}"" {4}AND {5}", _tsChart, _fromSymbol, 276, queryCriteria.StartDate.Value.ToString(@"MM/dd/yyyy", _formatInfo), queryCriteria.UseQueryTimes ? _dayStartYear : "", GetCommonChartQueryFields());
+				_query = string.Format(@"ADVISE {0} {1} AND {2}=""{3}"" {4}AND {5}", _tsChart, _fromSymbol, 276, _startDate.Value.ToString(@"MM/dd/yyyy", _formatInfo), queryCriteria.UseQueryTimes ? _dayStartYear : "", GetCommonChartQueryFields());
 
 			if (sessions != null && (sessions.Any()))
 				_query += string.Format(@" AND {0}=""{1}""", 219, sessions.BuildSessions());

@@ -33,6 +33,10 @@ namespace QuadaRo.MarketData.Tests
                 Assert.Equal(1, metrics.TotalBlocksReceived);
                 Assert.True(metrics.TotalBytesReceived > 0);
                 Assert.Equal(0, metrics.CurrentTransactionCount);
+
+                Assert.Throws<CALInteropException>(() => s.Connection.StartTransaction("NOT A QUERY").Timeout(StandIn.Wait).Wait());
+                Assert.True(SpinWait.SpinUntil(() => metrics.TotalTransactionCompletions == 2, StandIn.Wait));
+                Assert.Equal(0, metrics.CurrentTransactionCount);
             }
         }
 

@@ -91,8 +91,17 @@ namespace QuadaRo.MarketData.Tests
                 Assert.Equal(new DateTime(2025, 6, 30), rights.RecordDate);
                 Assert.Equal(FundamentalRecord.TieInClassification.Tie, ((FundamentalRecord.CapitalTransfer)rights.Attributes).Classification);
 
-                var secondHalf = provider.GetFundamentalRecords("JP:7203", fields.Take(1), Dates(7)).ToList();
-                Assert.Equal(new object[] { 120.10m, 118.00m }, secondHalf.Select(r => r.Value));
+                var culture = CultureInfo.CurrentCulture;
+                CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+                try
+                {
+                    var secondHalf = provider.GetFundamentalRecords("JP:7203", fields.Take(1), Dates(7)).ToList();
+                    Assert.Equal(new object[] { 120.10m, 118.00m }, secondHalf.Select(r => r.Value));
+                }
+                finally
+                {
+                    CultureInfo.CurrentCulture = culture;
+                }
                 Assert.Equal(new object[] { 120.10m }, provider.GetFundamentalRecords("JP:7203", fields.Take(1), Dates(7, consolidated: true)).Select(r => r.Value));
                 Assert.Equal(new object[] { 245.50m }, provider.GetFundamentalRecords("JP:7203", fields.Take(1), Dates(1, months: 12)).Select(r => r.Value));
                 Assert.Equal(2, provider.GetFundamentalRecords("JP:7203", fields.Take(1), Dates(1, FundamentalRecord.SettlementType.MidTerm)).Count());
@@ -117,10 +126,14 @@ namespace QuadaRo.MarketData.Tests
                 var definition = new ScanDefinition(useDefaultCriteria: false);
                 definition.Criteria.Add(new ScanCriteria(new ScanItem(ScanItem.FieldId.LASTTRADE), ScanOperator.CmpOp.Greater, new ScanItem("100")));
                 definition.Criteria.Add(new ScanCriteria(new ScanItem(ScanItem.FieldId.TOTALVOL), ScanOperator.CmpOp.Equal, new ScanItem("DISPLAY")));
+                definition.Criteria.Add(new ScanCriteria(new ScanItem("^PE"), ScanOperator.CmpOp.Equal, new ScanItem("DISPLAY")));
+                definition.Criteria.Add(new ScanCriteria(ScanItem.Create(new FundamentalField("JPYRATE", FundamentalField.AttributesType.None), new RegionInfo("DE")), ScanOperator.CmpOp.Equal, new ScanItem("DISPLAY")));
                 definition.Excluded.Add("IBM");
                 var kept = provider.ScanSymbols(definition).Single();
                 Assert.Equal("MSFT", kept.Symbol);
                 Assert.Equal(18250300m, kept.Fields["TOTALVOL"]);
+                Assert.Contains("^PE", kept.Fields.Keys);
+                Assert.Contains("DE:JPYRATE", kept.Fields.Keys);
             }
         }
 

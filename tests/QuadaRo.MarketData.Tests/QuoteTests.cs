@@ -47,6 +47,11 @@ namespace QuadaRo.MarketData.Tests
                 Assert.Equal(1, q1.ExRightsTSE);
                 Assert.Equal(7730000L, q1.Turnover);
                 Assert.Equal("Error, INVALID SYMBOL", quotes["NOPE"].Error);
+
+                s.Server.Change("SYMBOL_DATA", 31, "IBM", "431=s:n/a");
+                var withBadData = provider.GetFullQuote("MSFT", "IBM").ToDictionary(q => q.Symbol);
+                Assert.Equal(423.55m, withBadData["MSFT"].Last);
+                Assert.NotNull(withBadData["IBM"].Error);
             }
         }
 

@@ -70,6 +70,7 @@ namespace QuadaRo.MarketData.Tests
             var cql = BarChartQuery<PriceBar>.CqlQuery(criteria, "MSFT", TimeSpan.FromHours(-5));
 
             Assert.Equal("ADVISE CHART(BARCHART,5,Minute,201) FROM SYMBOL_DATA WHERE 31=\"MSFT\" AND 276=\"03/02/2026\" AND 478=\"09:30:00\" AND 298=\"\" AND 458=\"2\" AND 466=\"21\"", cql);
+            Assert.Equal(cql, BarChartQuery<PriceBar>.CqlQuery(criteria, "MSFT", TimeSpan.FromHours(-5)));
         }
 
         [Fact]
@@ -233,6 +234,15 @@ namespace QuadaRo.MarketData.Tests
             Assert.False(Block(TransactionStatus.Error | TransactionStatus.Pending).HasError());
             Assert.True(Block(TransactionStatus.DataFeedNotConnected).HasOfflineNotification());
         }
+
+        [Fact]
+        public void ADateCellWithoutAValueReadsZero()
+        {
+            var cell = new Block.Types.Table.Types.Row.Types.Cell { FieldId = 102, FieldType = FieldType.DATE };
+
+            Assert.Equal(0, cell.Value());
+            Assert.Equal(0L, cell.Value(typeof(long)));
+        }
     }
 
     public class PriceAndEntitlementRuleTests
@@ -243,6 +253,12 @@ namespace QuadaRo.MarketData.Tests
             Assert.Equal(123.45m, new FeedDataPrice(12345, 2).as_decimal());
             Assert.Equal(1.625m, new FeedDataPrice(13, (uint)FeedDataPrice.price_type.fract_8).as_decimal());
             Assert.Equal(0.07m, new FeedDataPrice(7, 99).as_decimal());
+        }
+
+        [Fact]
+        public void UnixTimeCountsSecondsFrom1970()
+        {
+            Assert.Equal(new DateTime(2026, 3, 2, 14, 30, 0), 1772461800u.AsCALDateTime(CALDateTimeFormat.UnixTime));
         }
 
         [Fact]

@@ -77,9 +77,9 @@ namespace QuadaRo.MarketData.Interop.CAL.Extensions
                                 {
                                     if (!(targetType == null))
                                     {
-                                        return Convert.ChangeType(cell.Value(null), targetType);
+                                        return Convert.ChangeType(cell.UnsignedValue, targetType);
                                     }
-                                    return Convert.ToInt32(cell.Value(null));
+                                    return Convert.ToInt32(cell.UnsignedValue);
                                 }
                                 else
                                 {

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 
 using QuadaRo.MarketData.Common;
@@ -66,13 +67,13 @@ namespace QuadaRo.MarketData.Interop.CAL
                 if (criteria.StartDate != null)
                 {
                     tmp = string.Format(" AND {0}=\"{1}\"", 276,
-                                        criteria.StartDate.Value.ToString("MM/dd/yyyy"));
+                                        criteria.StartDate.Value.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture));
                     cql += tmp;
                 }
                 if (criteria.EndDate != null)
                 {
                     tmp = string.Format(" AND {0}=\"{1}\"", 228,
-                                        criteria.EndDate.Value.ToString("MM/dd/yyyy"));
+                                        criteria.EndDate.Value.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture));
                     cql += tmp;
                 }
             }

@@ -41,8 +41,8 @@ namespace QuadaRo.MarketData.Interop.CAL.Scanner
                     int nchars = index - 1;
                     var symbol = nchars > 0 ? token.Substring(1, nchars) : token.Substring(1);
 
-                    ScanItem.FieldId field = (ScanItem.FieldId)Enum.Parse(typeof(ScanItem.FieldId), symbol);
-                    if (Enum.IsDefined(typeof(ScanItem.FieldId), field))
+                    ScanItem.FieldId field;
+                    if (Enum.TryParse(symbol, out field) && Enum.IsDefined(typeof(ScanItem.FieldId), field))
                     {
                         nname += field.ToString();
                         if (index > 0)

@@ -264,7 +264,8 @@ namespace QuadaRo.MarketData.Interop
                                         o.OnError(err);
                                     }, o.OnCompleted);
                                 }))
-                .TimeoutFirst(defaultTimeout, symbol);
+                .TimeoutFirst(defaultTimeout, symbol)
+                .Catch<T, Exception>(err => returnQuoteOnError ? Observable.Return(new T { Symbol = symbol, Error = err.Message }) : Observable.Throw<T>(err));
         }
 
         public IObservable<Dictionary<string, object>> GetFullQuoteChangeStream(params string[] symbols)

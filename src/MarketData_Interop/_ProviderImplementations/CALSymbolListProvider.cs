@@ -368,7 +368,7 @@ namespace QuadaRo.MarketData.Interop
 				while (identifier.Contains(':'))
 				{
 					int delimeterIndex = identifier.IndexOf(':');
-					int regionIndex = identifier.IndexOf(jpRegion.TwoLetterISORegionName, StringComparison.OrdinalIgnoreCase);
+					int regionIndex = identifier.IndexOf(jpRegion.TwoLetterISORegionName, 0, delimeterIndex, StringComparison.OrdinalIgnoreCase);
 
 					if (regionIndex == -1)
 						break;

@@ -23,7 +23,7 @@ namespace QuadaRo.MarketData.Common
                     result = _epoch.AddDays(value - 2);
                     break;
                 case CALDateTimeFormat.UnixTime:
-                    result = _epoch.AddDays(value - 2);
+                    result = new DateTime(1970, 1, 1).AddSeconds(value);
                     break;
                 case CALDateTimeFormat.Unknown:
                     result = _epoch.AddDays(value - 2);

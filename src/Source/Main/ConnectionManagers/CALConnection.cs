@@ -511,11 +511,13 @@ namespace QuadaRo.MarketData.Interop.CAL
                         return Disposable.Create(() =>
                             {
                                 connection._metrics.IncrementTotalTransactionCompletions();
-                                if (!transactionStarted) return;
                                 try
                                 {
-                                    connection.DebugFormat("StopTransaction({0})", TransactionID);
-                                    connection.InteropConnection.StopTransaction(TransactionID);
+                                    if (transactionStarted)
+                                    {
+                                        connection.DebugFormat("StopTransaction({0})", TransactionID);
+                                        connection.InteropConnection.StopTransaction(TransactionID);
+                                    }
                                     EndTime = DateTimeOffset.UtcNow;
                                     if (connection.PerfCounters != null)
                                     {

@@ -107,8 +107,8 @@ namespace QuadaRo.MarketData.Interop.CAL
                     }
                     else if (criteria.ExpirationDateBelow != null && criteria.ExpirationDateAbove != null)
                     {
-                        query += string.Format(andClause, (int)CALField.CQLOptionChainExpirationDateBelow, criteria.ExpirationDateBelow.Value.ToString("MM/dd/yyyy"));
-                        query += string.Format(andClause, (int)CALField.CQLOptionChainExpirationDateAbove, criteria.ExpirationDateAbove.Value.ToString("MM/dd/yyyy"));
+                        query += string.Format(andClause, (int)CALField.CQLOptionChainExpirationDateBelow, criteria.ExpirationDateBelow.Value.ToString("MM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture));
+                        query += string.Format(andClause, (int)CALField.CQLOptionChainExpirationDateAbove, criteria.ExpirationDateAbove.Value.ToString("MM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture));
                     }
                     else
                     {
