@@ -91,17 +91,11 @@ namespace QuadaRo.MarketData.Tests
                 Assert.Equal(new DateTime(2025, 6, 30), rights.RecordDate);
                 Assert.Equal(FundamentalRecord.TieInClassification.Tie, ((FundamentalRecord.CapitalTransfer)rights.Attributes).Classification);
 
-                var culture = CultureInfo.CurrentCulture;
-                CultureInfo.CurrentCulture = new CultureInfo("de-DE");
-                try
+                StandIn.InCulture("de-DE", () =>
                 {
                     var secondHalf = provider.GetFundamentalRecords("JP:7203", fields.Take(1), Dates(7)).ToList();
                     Assert.Equal(new object[] { 120.10m, 118.00m }, secondHalf.Select(r => r.Value));
-                }
-                finally
-                {
-                    CultureInfo.CurrentCulture = culture;
-                }
+                });
                 Assert.Equal(new object[] { 120.10m }, provider.GetFundamentalRecords("JP:7203", fields.Take(1), Dates(7, consolidated: true)).Select(r => r.Value));
                 Assert.Equal(new object[] { 245.50m }, provider.GetFundamentalRecords("JP:7203", fields.Take(1), Dates(1, months: 12)).Select(r => r.Value));
                 Assert.Equal(2, provider.GetFundamentalRecords("JP:7203", fields.Take(1), Dates(1, FundamentalRecord.SettlementType.MidTerm)).Count());

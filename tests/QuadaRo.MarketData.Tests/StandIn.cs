@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Globalization;
 using System.IO;
 using QuadaRo.MarketData.Interop.CAL;
 using QuadaRo.MarketData.Stubs;
@@ -26,6 +27,21 @@ namespace QuadaRo.MarketData.Tests
             T item;
             Assert.True(items.TryTake(out item, Wait), "nothing arrived in time");
             return item;
+        }
+
+        /// <summary>Runs the action with the thread's culture set to the named one.</summary>
+        public static void InCulture(string name, Action action)
+        {
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo(name);
+            try
+            {
+                action();
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
 
         public void Dispose()

@@ -60,17 +60,8 @@ namespace QuadaRo.MarketData.Tests
                 Assert.Equal((char)3, region.Fields[CALField.ExRight]);
 
                 var queries = new List<string>();
-                var culture = CultureInfo.CurrentCulture;
-                CultureInfo.CurrentCulture = new CultureInfo("de-DE");
-                try
-                {
-                    using (s.Connection.DebugMessages.Where(m => m.StartsWith("StartTransaction")).Subscribe(queries.Add))
-                        provider.SymbolLookup("MSFT", SymbolLookupCriteria.CreateOptionChain(expDateBelow: new DateTime(2026, 12, 31), expDateAbove: new DateTime(2026, 6, 1)), null, null).ToList();
-                }
-                finally
-                {
-                    CultureInfo.CurrentCulture = culture;
-                }
+                using (s.Connection.DebugMessages.Where(m => m.StartsWith("StartTransaction")).Subscribe(queries.Add))
+                    StandIn.InCulture("de-DE", () => provider.SymbolLookup("MSFT", SymbolLookupCriteria.CreateOptionChain(expDateBelow: new DateTime(2026, 12, 31), expDateAbove: new DateTime(2026, 6, 1)), null, null).ToList());
                 Assert.Contains(" AND 606=\"12/31/2026\" AND 605=\"06/01/2026\"", queries.Single());
             }
         }
