@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace QuadaRo.MarketData.Common
+{
+    public interface IUserEntitlements
+    {
+        IList<Entitlements> GetEntitlements();
+    }
+}

@@ -1,0 +1,9 @@
+namespace QuadaRo.MarketData.Common.Metrics
+{
+    /// <summary>
+    /// Marks a class whose properties name StatsD metrics.
+    /// </summary>
+    public interface IMetric
+    {
+    }
+}
