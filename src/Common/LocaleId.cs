@@ -22,7 +22,7 @@ namespace QuadaRo.MarketData.Common
                 }
             }
 
-            return 1033; // English US
+            return (int)LocaleIdentifier.EnglishUS;
         }
     }
 }

@@ -327,8 +327,8 @@ namespace QuadaRo.MarketData.Common
                         throw new ArgumentOutOfRangeException("Invalid sub-session string: '{0}'", session);
                     }
 
-                    int session_begin = Convert.ToInt32(sub_session.ElementAt(0)) - exchangeMinutesFromUTC;
-                    int session_end = Convert.ToInt32(sub_session.ElementAt(1)) - exchangeMinutesFromUTC;
+                    int session_begin = Convert.ToInt32(sub_session.ElementAt((int)SessionPosition.Begin)) - exchangeMinutesFromUTC;
+                    int session_end = Convert.ToInt32(sub_session.ElementAt((int)SessionPosition.End)) - exchangeMinutesFromUTC;
                     DayOfWeek day = (DayOfWeek)(session_begin / Session.minutes_in_a_day);
                     DayOfWeek endDay = (DayOfWeek)(session_end / Session.minutes_in_a_day);
 

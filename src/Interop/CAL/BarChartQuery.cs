@@ -60,26 +60,26 @@ namespace QuadaRo.MarketData.Interop.CAL {
 			else
 				_tsChart = string.Format("CHART({0},{1},{2})", _tsChartType, queryCriteria.Size, _tsDataSource);
 
-			var _fromSymbol = string.Format(@"FROM SYMBOL_DATA WHERE {0}=""{1}""", 31, symbol);
+			var _fromSymbol = string.Format(@"FROM SYMBOL_DATA WHERE {0}=""{1}""", (int)CALField.Symbol, symbol);
 
-			var _dayStartYear = string.Format(@"AND {0}=""{1}"" ", 478, (_startDate ?? DateTime.Now).ToString(@"HH:mm:ss", _formatInfo));
-			var _dayEndString = string.Format(@"AND {0}=""{1}"" ", 303, (_endDate ?? DateTime.Now).ToString(@"HH:mm:ss", _formatInfo));
+			var _dayStartYear = string.Format(@"AND {0}=""{1}"" ", (int)CALField.StartTime, (_startDate ?? DateTime.Now).ToString(@"HH:mm:ss", _formatInfo));
+			var _dayEndString = string.Format(@"AND {0}=""{1}"" ", (int)CALField.LastTime, (_endDate ?? DateTime.Now).ToString(@"HH:mm:ss", _formatInfo));
 
 			string _barsBackString = null;
 			string _query;
 			if (queryCriteria.BarsBack != null || queryCriteria.DaysBack != null) {
-				_barsBackString = string.Format(@"{0}=""{1}""", (queryCriteria.BarsBack != null) ? 275 : 274, queryCriteria.BarsBack ?? queryCriteria.DaysBack);
-				_query = string.Format("{0} {1} {2} AND {3}=\"{4}\" {5}AND {6} AND {7}", _endDate == null ? @"ADVISE" : @"REQUEST", _tsChart, _fromSymbol, 228, (_endDate ?? DateTime.Now).ToString(@"MM/dd/yyyy", _formatInfo), queryCriteria.UseQueryTimes ? _dayEndString : "", _barsBackString, GetCommonChartQueryFields());
+				_barsBackString = string.Format(@"{0}=""{1}""", (queryCriteria.BarsBack != null) ? (int)CALField.NumBarsBack : (int)CALField.NumTradingDaysBack, queryCriteria.BarsBack ?? queryCriteria.DaysBack);
+				_query = string.Format("{0} {1} {2} AND {3}=\"{4}\" {5}AND {6} AND {7}", _endDate == null ? @"ADVISE" : @"REQUEST", _tsChart, _fromSymbol, (int)CALField.LastDate, (_endDate ?? DateTime.Now).ToString(@"MM/dd/yyyy", _formatInfo), queryCriteria.UseQueryTimes ? _dayEndString : "", _barsBackString, GetCommonChartQueryFields());
 			} else if (_endDate != null)
-				_query = string.Format(@"REQUEST {0} {1} AND {2}=""{3}"" {4}AND {5}=""{6}"" {7}AND {8}", _tsChart, _fromSymbol, 276, _startDate.Value.ToString(@"MM/dd/yyyy", _formatInfo), queryCriteria.UseQueryTimes ? _dayStartYear : "", 228, _endDate.Value.ToString(@"MM/dd/yyyy", _formatInfo), queryCriteria.UseQueryTimes ? _dayEndString : "", GetCommonChartQueryFields());
+				_query = string.Format(@"REQUEST {0} {1} AND {2}=""{3}"" {4}AND {5}=""{6}"" {7}AND {8}", _tsChart, _fromSymbol, (int)CALField.StartDate, _startDate.Value.ToString(@"MM/dd/yyyy", _formatInfo), queryCriteria.UseQueryTimes ? _dayStartYear : "", (int)CALField.LastDate, _endDate.Value.ToString(@"MM/dd/yyyy", _formatInfo), queryCriteria.UseQueryTimes ? _dayEndString : "", GetCommonChartQueryFields());
 			else
-				_query = string.Format(@"ADVISE {0} {1} AND {2}=""{3}"" {4}AND {5}", _tsChart, _fromSymbol, 276, _startDate.Value.ToString(@"MM/dd/yyyy", _formatInfo), queryCriteria.UseQueryTimes ? _dayStartYear : "", GetCommonChartQueryFields());
+				_query = string.Format(@"ADVISE {0} {1} AND {2}=""{3}"" {4}AND {5}", _tsChart, _fromSymbol, (int)CALField.StartDate, _startDate.Value.ToString(@"MM/dd/yyyy", _formatInfo), queryCriteria.UseQueryTimes ? _dayStartYear : "", GetCommonChartQueryFields());
 
 			if (sessions != null && (sessions.Any()))
-				_query += string.Format(@" AND {0}=""{1}""", 219, sessions.BuildSessions());
+				_query += string.Format(@" AND {0}=""{1}""", (int)CALField.Sessions, sessions.BuildSessions());
 
 			if (queryCriteria.CustomerId != null)
-				_query += string.Format(@" AND {0}=""{1}""", 474, queryCriteria.CustomerId);
+				_query += string.Format(@" AND {0}=""{1}""", (int)CALField.CustomerID, queryCriteria.CustomerId);
 
 			// this must be at the end of the CAL statement
 			if (queryCriteria.GroupBy != null)
@@ -89,7 +89,7 @@ namespace QuadaRo.MarketData.Interop.CAL {
 		}
 
 		private static string GetCommonChartQueryFields() {
-			return string.Format(@"{0}="""" AND {1}=""2"" AND {2}=""{3}""", 298, 458, 466, ArchiveDataFlag.AlwaysAnswerYes | ArchiveDataFlag.SendArchiveData | ArchiveDataFlag.CollectASAP);
+			return string.Format(@"{0}="""" AND {1}=""2"" AND {2}=""{3}""", (int)CALField.TimeZone, (int)CALField.SendEmptyBars, (int)CALField.ArchiveFlags, ArchiveDataFlag.AlwaysAnswerYes | ArchiveDataFlag.SendArchiveData | ArchiveDataFlag.CollectASAP);
 		}
 
 		#region Nested type: ArchiveDataFlag

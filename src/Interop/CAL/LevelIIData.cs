@@ -68,21 +68,21 @@ namespace QuadaRo.MarketData.Interop.CAL
             stringBuilder.Append(string.Join(", ", (from f in fieldIDs
                                                     select f.ToString()).ToArray<string>()));
             stringBuilder.Append(" FROM NASDAQ_LEVELII WHERE ");
-            stringBuilder.Append(string.Format("{0} = \"{1}\"", 31, criteria.Symbol));
+            stringBuilder.Append(string.Format("{0} = \"{1}\"", (int)CALField.Symbol, criteria.Symbol));
             stringBuilder.Append(string.Format(" AND {0}=\"{1}\" AND {2}=\"{3}\" AND {4}=\"20\" AND {5}=\"{6}\" AND {7}=\"\"", new object[]
             {
-                449,
+                (int)CALField.ECNLevelIIData,
                 criteria.LevelIIDataIncluded ? 1 : 0,
-                450,
+                (int)CALField.ECNAggregate,
                 criteria.AggregateEnabled ? 1 : 0,
-                451,
-                445,
+                (int)CALField.ECNOrderLevels,
+                (int)CALField.ECNCode,
                 LevelIIData.CombineECNCodes((criteria.ECNBook.Length == 0) ? books : criteria.ECNBook.ToList<ECNBook>()),
-                298
+                (int)CALField.TimeZone
             }));
             if (criteria.CustomerId != null)
             {
-                stringBuilder.AppendFormat(" AND {0}=\"{1}\"", 474, criteria.CustomerId);
+                stringBuilder.AppendFormat(" AND {0}=\"{1}\"", (int)CALField.CustomerID, criteria.CustomerId);
             }
             return stringBuilder.ToString();
         }

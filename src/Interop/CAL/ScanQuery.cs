@@ -61,7 +61,7 @@ namespace QuadaRo.MarketData.Interop.CAL
         public static string CqlScanIdentifiers(uint transactionID)
         {
             var cql = string.Format("REQUEST {0},{1} FROM SCANNING WHERE {2}=\"{3}\"",
-                                    38, 39, 365, transactionID);
+                                    (int)CALField.ScanningIdentifier, (int)CALField.ScanningIdentifierName, (int)CALField.TransactionId, transactionID);
 
             return cql;
         }

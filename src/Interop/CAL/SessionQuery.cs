@@ -9,7 +9,7 @@ namespace QuadaRo.MarketData.Interop.CAL
         public static string BuildQuery(string symbol)
         {
             var cql = String.Format("REQUEST {0},{1} FROM SYMBOL_DATA WHERE {2}=\"{3}\"",
-                                 219, 440, 31, symbol);
+                                 (int)CALField.Sessions, (int)CALField.ExchangeTimeZoneMinutesFromGMT, (int)CALField.Symbol, symbol);
 
             return cql;
         }

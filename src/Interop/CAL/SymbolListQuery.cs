@@ -11,16 +11,18 @@ namespace QuadaRo.MarketData.Interop.CAL
         public static string ByType(SymbolListType listType, CultureInfo culture, RegionInfo region)
         {
             var cql = string.Format("REQUEST {0},{1},{2},{3},{4},{5},{6} FROM SYMBOL_LIST WHERE {7}=\"{8}\"",
-                418, 420, 427, 359, 364, 42, 43, 366, (int)listType);
+                (int)CALField.SymbolListCategoryName, (int)CALField.SymbolListSubcategoryName, (int)CALField.SymbolListRootCategoryName,
+                (int)CALField.ListID, (int)CALField.SymbolListTypeName, (int)CALField.HotListCriteriaName, (int)CALField.HotListCriteriaFormat,
+                (int)CALField.Type, (int)listType);
 
             if (culture != null)
             {
-                cql += string.Format(" AND {0}=\"{1}\"", 13, LocaleId.GetLCID(culture));
+                cql += string.Format(" AND {0}=\"{1}\"", (int)CALField.LCID, LocaleId.GetLCID(culture));
             }
 
             if (region != null)
             {
-                cql += string.Format(" AND {0}=\"{1}\"", 511, region.TwoLetterISORegionName);
+                cql += string.Format(" AND {0}=\"{1}\"", (int)CALField.QueryCountryFilter, region.TwoLetterISORegionName);
             }
 
             return cql;

@@ -73,7 +73,7 @@ namespace QuadaRo.MarketData.Interop.CAL.Extensions
                             }
                             else
                             {
-                                if (cell.FieldType == FieldType.DATE || (int)cell.FieldType == 0)
+                                if (cell.FieldType == FieldType.DATE || cell.FieldType == FieldType.UNSET)
                                 {
                                     if (!(targetType == null))
                                     {
@@ -178,12 +178,12 @@ namespace QuadaRo.MarketData.Interop.CAL.Extensions
 
         public static bool HasNoData(this DataGroup.Types.Block block)
         {
-            return (block.Status & 262144UL) > 0UL || block.ExtendedStatus == ExtendedTransactionStatus.EX_NO_DATA_AVAILABLE;
+            return (block.Status & (ulong)TransactionStatus.NoData) > 0UL || block.ExtendedStatus == ExtendedTransactionStatus.EX_NO_DATA_AVAILABLE;
         }
 
         public static bool HasError(this DataGroup.Types.Block block)
         {
-            return !block.Pending() && ((block.Status & 2UL) != 0UL || (block.Status & 1UL) != 0UL || (block.ExtendedStatus != 0 && block.ExtendedStatus != ExtendedTransactionStatus.EX_WARNING));
+            return !block.Pending() && ((block.Status & (ulong)TransactionStatus.EX_TERROR) != 0UL || (block.Status & (ulong)TransactionStatus.Error) != 0UL || (block.ExtendedStatus != 0 && block.ExtendedStatus != ExtendedTransactionStatus.EX_WARNING));
         }
 
         public static bool HasFatalError(this DataGroup.Types.Block block)
@@ -198,19 +198,19 @@ namespace QuadaRo.MarketData.Interop.CAL.Extensions
 
         public static bool HasDataFeedNotConnected(this DataGroup.Types.Block block)
         {
-            return (block.Status & 131072UL) != 0UL;
+            return (block.Status & (ulong)TransactionStatus.DataFeedNotConnected) != 0UL;
         }
 
         public static bool HasOfflineNotification(this DataGroup.Types.Block block)
         {
-            return !block.Pending() && (block.Status & 131072UL) != 0UL;
+            return !block.Pending() && (block.Status & (ulong)TransactionStatus.DataFeedNotConnected) != 0UL;
         }
 
         public static string ErrorMsg(this DataGroup.Types.Block block)
         {
             string text = "";
             text += ((TransactionStatus)block.Status).ToString();
-            if ((block.Status & 2147483648UL) == 2147483648UL)
+            if ((block.Status & (ulong)TransactionStatus.EXTENDED_STATUS_MSG) == (ulong)TransactionStatus.EXTENDED_STATUS_MSG)
             {
                 text = text.Replace(", " + TransactionStatus.EXTENDED_STATUS_MSG.ToString(), "");
                 text = text + ", " + block.ExtendedStatus.ToString();
@@ -224,7 +224,7 @@ namespace QuadaRo.MarketData.Interop.CAL.Extensions
             {
                 return BarStatus.Empty;
             }
-            return (BarStatus)block.TableList[0].RowList[0].CellList.Single((DataGroup.Types.Block.Types.Table.Types.Row.Types.Cell c) => c.FieldId == 256U).Value(typeof(BarStatus));
+            return (BarStatus)block.TableList[0].RowList[0].CellList.Single((DataGroup.Types.Block.Types.Table.Types.Row.Types.Cell c) => c.FieldId == (uint)CALField.BarStatus).Value(typeof(BarStatus));
         }
 
         public static DataGroup.Types.Block.Types.Table.Types.Row SingleRowOrDefault(this DataGroup.Types.Block block)

@@ -53,7 +53,7 @@ namespace QuadaRo.MarketData.Interop.CAL.Fundamentals
 
                     foreach (var cell in row.CellList)
                     {
-                        if (cell.FieldId == 210u)
+                        if (cell.FieldId == (uint)CALField.FieldId)
                         {
                             field.Id = (int)cell.UnsignedValue;
                             continue;

@@ -67,9 +67,9 @@ namespace QuadaRo.MarketData.Interop.CAL.News
 
             var sqlQuery = "ADVISE " + Fields.Value
                                   + " FROM GLOBALNEWS {0} AND "
-                                  + 195 + "=\"{1}\" AND "
-                                  + 244 + "=\"{2}\" AND "
-                                  + 467 + "=\"64\"";
+                                  + (int)CALField.HeadlineCount + "=\"{1}\" AND "
+                                  + (int)CALField.HeadlineDays + "=\"{2}\" AND "
+                                  + (int)CALField.NewsFlags + "=\"64\"";
 
             string newsStoryQualifier; 
             if (criteria.SymbolFilters.Any())
@@ -77,13 +77,13 @@ namespace QuadaRo.MarketData.Interop.CAL.News
                 var symbols = criteria.SymbolFilters.Select(RemoveSymbolSuffix).ToArray();
                 var symbolsString = string.Join(",", symbols);
 
-                newsStoryQualifier = string.Format("" + 31 + "=\"{0}{1}\"", symbolsString, providers);
+                newsStoryQualifier = string.Format("" + (int)CALField.Symbol + "=\"{0}{1}\"", symbolsString, providers);
             }
             else
             {
                 var keywords = !string.IsNullOrEmpty(criteria.Keywords) ? criteria.Keywords : "*";
 
-                newsStoryQualifier = string.Format("" + 242 + "=\"{0}{1}\"", keywords, providers);
+                newsStoryQualifier = string.Format("" + (int)CALField.Keyword + "=\"{0}{1}\"", keywords, providers);
             }
 
             string finalQuery = string.Format(sqlQuery, "WHERE " + newsStoryQualifier, criteria.Max, criteria.Days);

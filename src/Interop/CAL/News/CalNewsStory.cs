@@ -15,9 +15,9 @@ namespace QuadaRo.MarketData.Interop.CAL.News
             var cql = "REQUEST "
                 + Fields.Value
                 + " FROM GLOBALNEWS WHERE "
-                + 262 + "=\"{0}\" AND "
-                + 437 + "=\"{1}\" AND "
-                + 467 + "=\"5\"";
+                + (int)CALField.StoryId + "=\"{0}\" AND "
+                + (int)CALField.NewsProviderId + "=\"{1}\" AND "
+                + (int)CALField.NewsFlags + "=\"5\"";
 
             return string.Format(cql, criteria.StoryId, criteria.ProviderId);
         }
