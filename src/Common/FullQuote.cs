@@ -327,7 +327,7 @@ namespace QuadaRo.MarketData.Common
 
         public string Currency
         {
-            get { return Enum.GetName(typeof(SupportedCurrency), (SupportedCurrency)(int)CurrencyCode); }
+            get { return Enum.GetName(typeof(SupportedCurrency), (SupportedCurrency)CurrencyCode); }
         }
 
         [CALField(CALField.PutVolume, ExtendedField = true)]

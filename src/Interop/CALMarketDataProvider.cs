@@ -280,7 +280,7 @@ namespace QuadaRo.MarketData.Interop
             var results = new List<IObservable<Dictionary<string, object>>>();
 
             var culture = GetCulture(quoteCriteria);
-            var customerId = (uint)(quoteCriteria != null ? quoteCriteria.CustomerId : 0);
+            var customerId = quoteCriteria != null ? quoteCriteria.CustomerId : 0;
 
             foreach (var symbol in symbols)
             {
@@ -723,7 +723,7 @@ namespace QuadaRo.MarketData.Interop
                             {
                                 if (block_is_last_history && block.IsEmpty() && Interlocked.CompareExchange(ref receivedEndOfHistory, 1, 1) < 1)
                                 {
-                                    observer.OnNext(new Level2Data() { DateTime = DateTime.Now.ToUniversalTime(), Status = (Level2DataStatus)(int)block.Status, Flag = OrderFlag.EndOfHistory, });
+                                    observer.OnNext(new Level2Data() { DateTime = DateTime.Now.ToUniversalTime(), Status = (Level2DataStatus)block.Status, Flag = OrderFlag.EndOfHistory, });
                                 }
                                 return;
                             }
@@ -733,7 +733,7 @@ namespace QuadaRo.MarketData.Interop
                             {
                                 var currentItem = items.Current;
                                 isLastItem = !items.MoveNext();
-                                var itemStatus = (Level2DataStatus)(int)currentItem.Status;
+                                var itemStatus = (Level2DataStatus)currentItem.Status;
 
                                 var result = new Level2Data()
                                 {

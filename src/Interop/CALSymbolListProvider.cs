@@ -322,7 +322,7 @@ namespace QuadaRo.MarketData.Interop
 					string name;
 					object dummy;
 					//skip data that doesn't ahve connected name, also only add one instance
-					if (record != null && record.data != null && identifiers.TryGetValue((uint)record.identifier, out name))
+					if (record != null && record.data != null && identifiers.TryGetValue(record.identifier, out name))
 					{
 						if (results.TryGetValue(name, out dummy) == false)
 						{
@@ -346,7 +346,7 @@ namespace QuadaRo.MarketData.Interop
 					string name;
 					FundamentalRecord dummy;
 					//skip data that doesn't ahve connected name, also only add one instance
-					if (record != null && record.data != null && identifiers.TryGetValue((uint)record.identifier, out name))
+					if (record != null && record.data != null && identifiers.TryGetValue(record.identifier, out name))
 					{
 						if (results.TryGetValue(name, out dummy) == false)
 						{

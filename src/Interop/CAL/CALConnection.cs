@@ -49,8 +49,7 @@ namespace QuadaRo.MarketData.Interop.CAL
 
             InteropConnection = internalConnection;
 
-            IObservable<byte[]> b = InteropConnection.ByteStream;
-            b.Do(bytes =>
+            InteropConnection.ByteStream.Do(bytes =>
                 {
                     _metrics.IncrementTotalBytesReceived(bytes.Length);
                     _metrics.IncrementMessagesReceived();

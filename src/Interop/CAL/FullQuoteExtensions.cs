@@ -132,7 +132,7 @@ namespace QuadaRo.MarketData.Interop.CAL
                                     property.SetValue(context, dateTimeValue, null);
                                 else
                                 {
-                                    context.SetValue((CALField) (int) cell.FieldId, dateTimeValue);
+                                    context.SetValue((CALField)cell.FieldId, dateTimeValue);
                                 }
                             }
 
@@ -149,7 +149,7 @@ namespace QuadaRo.MarketData.Interop.CAL
                                 property.SetValue(context, timeValue, null);
                             else
                             {
-                                context.SetValue((CALField) (int) cell.FieldId, timeValue);
+                                context.SetValue((CALField)cell.FieldId, timeValue);
                             }
 
                             continue;
@@ -172,7 +172,7 @@ namespace QuadaRo.MarketData.Interop.CAL
                                 property.SetValue(context, override_value, null);
                             else
                             {
-                                context.SetValue((CALField)(int)cell.FieldId, override_value);
+                                context.SetValue((CALField)cell.FieldId, override_value);
                             }
                         }
                         else
@@ -182,7 +182,7 @@ namespace QuadaRo.MarketData.Interop.CAL
                     }
                     else
                     {
-                        context.SetValue((CALField)(int)cell.FieldId, cell.Value(null));
+                        context.SetValue((CALField)cell.FieldId, cell.Value(null));
                     }
                 }
             } catch (Exception e)

@@ -85,7 +85,7 @@ namespace QuadaRo.MarketData.Interop.CAL
                     {
                         if (useUnicodeFields)
                         {
-                            var ff = (int)attrib.UnicodeField != 0 ? attrib.UnicodeField : attrib.FieldValue;
+                            var ff = attrib.UnicodeField != 0 ? attrib.UnicodeField : attrib.FieldValue;
                             retVal.Add((int) ff);
                         }
                         else

@@ -56,7 +56,7 @@ namespace QuadaRo.MarketData.Interop.CAL
                 {
                     return DateTime.MinValue;
                 }
-                return new DateTime(1899, 12, 30).AddDays((double)this.Date).AddSeconds((double)this.Time);
+                return new DateTime(1899, 12, 30).AddDays(this.Date).AddSeconds(this.Time);
             }
         }
 

@@ -16,12 +16,12 @@ namespace QuadaRo.MarketData.Interop.CAL.Extensions
             }
             if (cell.HasPriceValue)
             {
-                var num = new FeedDataPrice(cell.PriceValue.Value, cell.PriceValue.PriceType).as_decimal();
+                var price = new FeedDataPrice(cell.PriceValue.Value, cell.PriceValue.PriceType).as_decimal();
                 if (!(targetType == null))
                 {
-                    return Convert.ChangeType(num, targetType);
+                    return Convert.ChangeType(price, targetType);
                 }
-                return num;
+                return price;
             }
             else
             {
@@ -135,15 +135,15 @@ namespace QuadaRo.MarketData.Interop.CAL.Extensions
 
         public static string TrimUnicode(DataGroup.Types.Block.Types.Table.Types.Row.Types.Cell cell)
         {
-            string @string = cell.BytesValue.ToString(Encoding.Unicode);
-            if (@string.IndexOf('\0') != -1)
+            string text = cell.BytesValue.ToString(Encoding.Unicode);
+            if (text.IndexOf('\0') != -1)
             {
-                return @string.Substring(0, @string.IndexOf('\0')).TrimEnd(new char[]
+                return text.Substring(0, text.IndexOf('\0')).TrimEnd(new char[]
                 {
                     ' '
                 });
             }
-            return @string;
+            return text;
         }
 
         public static bool IsEmpty(this DataGroup.Types.Block block)
@@ -170,9 +170,8 @@ namespace QuadaRo.MarketData.Interop.CAL.Extensions
         {
             return blockStream.Publish(delegate(IObservable<DataGroup.Types.Block> p)
             {
-                IObservable<DataGroup.Types.Block> observable = Observable.Take<DataGroup.Types.Block>(Observable.Where<DataGroup.Types.Block>(p, (DataGroup.Types.Block b) => b.HistoryComplete()), 1);
-                IObservable<DataGroup.Types.Block> observable2 = p;
-                return Observable.Merge<DataGroup.Types.Block>(observable, Observable.TakeWhile<DataGroup.Types.Block>(observable2, (DataGroup.Types.Block b) => !b.HistoryComplete()));
+                IObservable<DataGroup.Types.Block> historyCompleteBlock = Observable.Take<DataGroup.Types.Block>(Observable.Where<DataGroup.Types.Block>(p, (DataGroup.Types.Block b) => b.HistoryComplete()), 1);
+                return Observable.Merge<DataGroup.Types.Block>(historyCompleteBlock, Observable.TakeWhile<DataGroup.Types.Block>(p, (DataGroup.Types.Block b) => !b.HistoryComplete()));
             });
         }
 

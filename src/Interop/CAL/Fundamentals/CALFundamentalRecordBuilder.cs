@@ -138,7 +138,7 @@ namespace QuadaRo.MarketData.Interop.CAL.Fundamentals
             }
 
             // Skip any past data structure sizes, needed since data structure might grow into future
-            rdr.BaseStream.Seek(((long)recSize) - (rdr.BaseStream.Position - recStart), SeekOrigin.Current);
+            rdr.BaseStream.Seek(recSize - (rdr.BaseStream.Position - recStart), SeekOrigin.Current);
            
             return rec;
         }

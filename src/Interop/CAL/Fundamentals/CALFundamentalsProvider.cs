@@ -94,7 +94,7 @@ namespace QuadaRo.MarketData.Interop.CAL.Fundamentals
                                 break;
 
                             case CALField.FundamentalAttributes:
-                                field.Attributes = (FundamentalField.AttributesType)(int)cell.UnsignedValue;
+                                field.Attributes = (FundamentalField.AttributesType)cell.UnsignedValue;
                                 break;
                         }
                     }
