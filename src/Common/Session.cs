@@ -308,11 +308,11 @@ namespace QuadaRo.MarketData.Common
 
         void init(string session_string)
         {
-            var delimiter1 = new char[] { ':' };
-            var delimiter2 = new char[] { ';' };
-            var delimiter3 = new char[] { ',' };
-            var sub_sessions = session_string.Split(delimiter1).ElementAt(1);  // the "session string" part
-            var sessions = sub_sessions.Split(delimiter2);
+            var countDelimiter = new char[] { ':' };
+            var sessionDelimiter = new char[] { ';' };
+            var fieldDelimiter = new char[] { ',' };
+            var sub_sessions = session_string.Split(countDelimiter).ElementAt(1);  // the "session string" part
+            var sessions = sub_sessions.Split(sessionDelimiter);
             if (sessions.Count() == 0)
             {
                 throw new ArgumentOutOfRangeException("Invalid session string: '{0}'", session_string);
@@ -321,7 +321,7 @@ namespace QuadaRo.MarketData.Common
             {
                 foreach (var session in sessions)
                 {
-                    var sub_session = session.Split(delimiter3);
+                    var sub_session = session.Split(fieldDelimiter);
                     if (sub_session.Count() != 5)
                     {
                         throw new ArgumentOutOfRangeException("Invalid sub-session string: '{0}'", session);

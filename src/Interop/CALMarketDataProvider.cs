@@ -37,18 +37,18 @@ namespace QuadaRo.MarketData.Interop
         public CALMarketDataProvider(string username, string password, bool enablePerformanceCounters = false, int? timeoutSeconds = null)
             : this(new CALConnection(username, password, enablePerformanceCounters), enablePerformanceCounters)
         {
-            Initalize(timeoutSeconds);
+            Initialize(timeoutSeconds);
             calConnectionCreatedInternally = true;
         }
 
         public CALMarketDataProvider(ICalConnection connection, bool enablePerformanceCounters = false, int? timeoutSeconds = null)
         {
             Connection = connection;
-            Initalize(timeoutSeconds);
+            Initialize(timeoutSeconds);
             EnablePerformanceCounters = enablePerformanceCounters;
         }
 
-        private void Initalize(int? timeoutSeconds = null)
+        private void Initialize(int? timeoutSeconds = null)
         {
             defaultTimeout = TimeSpan.FromSeconds((timeoutSeconds > 0 ? timeoutSeconds.Value : 15));
         }
@@ -468,9 +468,9 @@ namespace QuadaRo.MarketData.Interop
                                                     else if (historyPhaseComplete)
                                                     {
                                                         // empty history phase block means no history is available, so send eoh marker
-                                                        var eohMarkerBlock = new T();
-                                                        eohMarkerBlock.Status |= BarStatus.Ghost | BarStatus.EndOfHistory;
-                                                        o.OnNext(eohMarkerBlock);
+                                                        var eohMarkerBar = new T();
+                                                        eohMarkerBar.Status |= BarStatus.Ghost | BarStatus.EndOfHistory;
+                                                        o.OnNext(eohMarkerBar);
                                                     }
                                                 }
                                                 catch (Exception ex)
@@ -578,11 +578,11 @@ namespace QuadaRo.MarketData.Interop
         }
 
         private ObjectCache cache = MemoryCache.Default;
-        private string getExchangeUtcOffsetCacheKey = "CALMarketDataProvider.GetExchangeUtcOffsetFromCache_";
+        private string exchangeUtcOffsetCacheKeyPrefix = "CALMarketDataProvider.GetExchangeUtcOffsetFromCache_";
 
         private bool TryGetExchangeUtcOffsetFromCache(string symbol, out TimeSpan result)
         {
-            var cacheKey = getExchangeUtcOffsetCacheKey + symbol;
+            var cacheKey = exchangeUtcOffsetCacheKeyPrefix + symbol;
             var cacheResult = cache.GetCacheItem(cacheKey);
             if (cacheResult != null)
             {
@@ -596,7 +596,7 @@ namespace QuadaRo.MarketData.Interop
 
         private void SaveUtcOffsetToCache(string symbol, TimeSpan result)
         {
-            var cacheKey = getExchangeUtcOffsetCacheKey + symbol;
+            var cacheKey = exchangeUtcOffsetCacheKeyPrefix + symbol;
             // NOTE: Hardcoding Exchange utc offset cache expire time to 60 minutes. Non-Configurable
             cache.Add(cacheKey, result, DateTimeOffset.Now.AddMinutes(60));
         }

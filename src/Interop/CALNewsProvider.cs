@@ -31,11 +31,11 @@ namespace QuadaRo.MarketData.Interop
         /// </param>
         public CALNewsProvider(ICalConnection connection, int? timeoutSeconds = null)
         {
-            Initalize(timeoutSeconds);
+            Initialize(timeoutSeconds);
             this.connection = connection;
         }
 
-        private void Initalize(int? timeoutSeconds = null)
+        private void Initialize(int? timeoutSeconds = null)
         {
             defaultTimeout = TimeSpan.FromSeconds(0 < timeoutSeconds 
                                                   && null != timeoutSeconds ? (int) timeoutSeconds : 15);

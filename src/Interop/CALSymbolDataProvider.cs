@@ -34,17 +34,17 @@ namespace QuadaRo.MarketData.Interop
 			var tweakedSearchString = NormalizeRegionPrefix(searchString);
 
 			var query = SymbolQuery.CQLQuery(tweakedSearchString, criteria, culture, region);
-			var block = Connection.StartTransaction(query)
+			var blockStream = Connection.StartTransaction(query)
 				.TimeoutFirst(defaultTimeout);
-			var blocks = block
+			var blocks = blockStream
 				.HandleBlockErrors(true)
 				.TakeWhile(b => b.Pending() || b.Status == 0u)
 				.CompleteAfter(b => b.Status == 0u)
 				.ToEnumerable();
 
 			var results = blocks.SelectMany(
-				(block1) => GetSymbolsFromBlock<Symbol>(block1),
-				(block2, symbol) => symbol);
+				(block) => GetSymbolsFromBlock<Symbol>(block),
+				(block, symbol) => symbol);
 			return results;
 		}
 
@@ -53,17 +53,17 @@ namespace QuadaRo.MarketData.Interop
 			var tweakedSearchString = NormalizeRegionPrefix(searchString);
 
 			var query = SymbolQuery.CQLQuery(tweakedSearchString, criteria, culture, region);
-			var block = Connection.StartTransaction(query)
+			var blockStream = Connection.StartTransaction(query)
 				.TimeoutFirst(defaultTimeout);
-			var blocks = block
+			var blocks = blockStream
 				.HandleBlockErrors(true)
 				.TakeWhile(b => b.Pending() || b.Status == 0u)
 				.CompleteAfter(b => b.Status == 0u)
 				.ToEnumerable();
 
 			var results = blocks.SelectMany(
-				(block1) => GetSymbolsFromBlock<SymbolDyn>(block1),
-				(block2, symbol) => symbol);
+				(block) => GetSymbolsFromBlock<SymbolDyn>(block),
+				(block, symbol) => symbol);
 			return results;
 		}
 		private string NormalizeRegionPrefix(string searchString)

@@ -91,7 +91,7 @@ namespace QuadaRo.MarketData.Interop
 		{
 			var scanData = ExecuteScan(scanDefinition);
 
-			IEnumerable<SymbolScanResult> SymbolScanResult =
+			IEnumerable<SymbolScanResult> results =
 				from scan in scanData.Records
 				select new SymbolScanResult
 				{
@@ -99,7 +99,7 @@ namespace QuadaRo.MarketData.Interop
 					Fields = CreateDictionaryFromIdentifiers(scanData.Identifiers, scan)
 				};
 
-			return SymbolScanResult.AsQueryable();
+			return results.AsQueryable();
 		}
 
 
@@ -107,7 +107,7 @@ namespace QuadaRo.MarketData.Interop
 		{
 			var scanData = ExecuteScan(scanDefinition);
 
-			IEnumerable<SymbolScanExtendedResult> SymbolScanResult =
+			IEnumerable<SymbolScanExtendedResult> results =
 				from scan in scanData.Records
 				select new SymbolScanExtendedResult
 				{
@@ -115,7 +115,7 @@ namespace QuadaRo.MarketData.Interop
 					Fields = CreateExtendedDictionaryFromIdentifiers(scanData.Identifiers, scan)
 				};
 
-			return SymbolScanResult.AsQueryable();
+			return results.AsQueryable();
 		}
 		
 		public IObservable<IList<FullQuote>> GetHotList(string listId, HotlistFilterDefinition filterDefinition)
@@ -127,9 +127,9 @@ namespace QuadaRo.MarketData.Interop
 				                             , filterDefinition.Culture
 				                             , filterDefinition.Filter);
 
-				var q = Connection.StartTransaction(query).TimeoutFirst(defaultTimeout);
+				var blocks = Connection.StartTransaction(query).TimeoutFirst(defaultTimeout);
 					     
-				return q.HandleBlockErrors(false)
+				return blocks.HandleBlockErrors(false)
 					.Subscribe(
 						block => 
 						{
@@ -367,13 +367,13 @@ namespace QuadaRo.MarketData.Interop
 
 				while (identifier.Contains(':'))
 				{
-					int delimeterIndex = identifier.IndexOf(':');
-					int regionIndex = identifier.IndexOf(jpRegion.TwoLetterISORegionName, 0, delimeterIndex, StringComparison.OrdinalIgnoreCase);
+					int delimiterIndex = identifier.IndexOf(':');
+					int regionIndex = identifier.IndexOf(jpRegion.TwoLetterISORegionName, 0, delimiterIndex, StringComparison.OrdinalIgnoreCase);
 
 					if (regionIndex == -1)
 						break;
 
-					identifier = identifier.Remove(regionIndex, delimeterIndex - regionIndex + 1);
+					identifier = identifier.Remove(regionIndex, delimiterIndex - regionIndex + 1);
 				}
 
 				return identifier;

@@ -62,7 +62,7 @@ namespace QuadaRo.MarketData.Interop.CAL {
 
 			var _fromSymbol = string.Format(@"FROM SYMBOL_DATA WHERE {0}=""{1}""", (int)CALField.Symbol, symbol);
 
-			var _dayStartYear = string.Format(@"AND {0}=""{1}"" ", (int)CALField.StartTime, (_startDate ?? DateTime.Now).ToString(@"HH:mm:ss", _formatInfo));
+			var _dayStartString = string.Format(@"AND {0}=""{1}"" ", (int)CALField.StartTime, (_startDate ?? DateTime.Now).ToString(@"HH:mm:ss", _formatInfo));
 			var _dayEndString = string.Format(@"AND {0}=""{1}"" ", (int)CALField.LastTime, (_endDate ?? DateTime.Now).ToString(@"HH:mm:ss", _formatInfo));
 
 			string _barsBackString = null;
@@ -71,9 +71,9 @@ namespace QuadaRo.MarketData.Interop.CAL {
 				_barsBackString = string.Format(@"{0}=""{1}""", (queryCriteria.BarsBack != null) ? (int)CALField.NumBarsBack : (int)CALField.NumTradingDaysBack, queryCriteria.BarsBack ?? queryCriteria.DaysBack);
 				_query = string.Format("{0} {1} {2} AND {3}=\"{4}\" {5}AND {6} AND {7}", _endDate == null ? @"ADVISE" : @"REQUEST", _tsChart, _fromSymbol, (int)CALField.LastDate, (_endDate ?? DateTime.Now).ToString(@"MM/dd/yyyy", _formatInfo), queryCriteria.UseQueryTimes ? _dayEndString : "", _barsBackString, GetCommonChartQueryFields());
 			} else if (_endDate != null)
-				_query = string.Format(@"REQUEST {0} {1} AND {2}=""{3}"" {4}AND {5}=""{6}"" {7}AND {8}", _tsChart, _fromSymbol, (int)CALField.StartDate, _startDate.Value.ToString(@"MM/dd/yyyy", _formatInfo), queryCriteria.UseQueryTimes ? _dayStartYear : "", (int)CALField.LastDate, _endDate.Value.ToString(@"MM/dd/yyyy", _formatInfo), queryCriteria.UseQueryTimes ? _dayEndString : "", GetCommonChartQueryFields());
+				_query = string.Format(@"REQUEST {0} {1} AND {2}=""{3}"" {4}AND {5}=""{6}"" {7}AND {8}", _tsChart, _fromSymbol, (int)CALField.StartDate, _startDate.Value.ToString(@"MM/dd/yyyy", _formatInfo), queryCriteria.UseQueryTimes ? _dayStartString : "", (int)CALField.LastDate, _endDate.Value.ToString(@"MM/dd/yyyy", _formatInfo), queryCriteria.UseQueryTimes ? _dayEndString : "", GetCommonChartQueryFields());
 			else
-				_query = string.Format(@"ADVISE {0} {1} AND {2}=""{3}"" {4}AND {5}", _tsChart, _fromSymbol, (int)CALField.StartDate, _startDate.Value.ToString(@"MM/dd/yyyy", _formatInfo), queryCriteria.UseQueryTimes ? _dayStartYear : "", GetCommonChartQueryFields());
+				_query = string.Format(@"ADVISE {0} {1} AND {2}=""{3}"" {4}AND {5}", _tsChart, _fromSymbol, (int)CALField.StartDate, _startDate.Value.ToString(@"MM/dd/yyyy", _formatInfo), queryCriteria.UseQueryTimes ? _dayStartString : "", GetCommonChartQueryFields());
 
 			if (sessions != null && (sessions.Any()))
 				_query += string.Format(@" AND {0}=""{1}""", (int)CALField.Sessions, sessions.BuildSessions());

@@ -85,8 +85,8 @@ namespace QuadaRo.MarketData.Interop.CAL
                     {
                         if (useUnicodeFields)
                         {
-                            var ff = attrib.UnicodeField != 0 ? attrib.UnicodeField : attrib.FieldValue;
-                            retVal.Add((int) ff);
+                            var field = attrib.UnicodeField != 0 ? attrib.UnicodeField : attrib.FieldValue;
+                            retVal.Add((int) field);
                         }
                         else
                         {
@@ -111,8 +111,8 @@ namespace QuadaRo.MarketData.Interop.CAL
                     {
                         if (useUnicodeFields)
                         {
-                            var ff = attrib.UnicodeField != 0 ? attrib.UnicodeField : attrib.FieldValue;
-                            retVal.Add((int)ff);
+                            var field = attrib.UnicodeField != 0 ? attrib.UnicodeField : attrib.FieldValue;
+                            retVal.Add((int)field);
                         }
                         else
                         {

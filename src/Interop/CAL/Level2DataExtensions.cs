@@ -8,7 +8,7 @@ namespace QuadaRo.MarketData.Interop.CAL
 {
     internal static class Level2DataExtensions
     {
-        public static LevelIIData ApplyRow<LevelIIData>(this LevelIIData level2Data, DataGroup.Types.Block.Types.Table.Types.Row row)
+        public static T ApplyRow<T>(this T level2Data, DataGroup.Types.Block.Types.Table.Types.Row row)
         {
             foreach (DataGroup.Types.Block.Types.Table.Types.Row.Types.Cell cell in row.CellList)
             {

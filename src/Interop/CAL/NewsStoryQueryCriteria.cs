@@ -16,7 +16,7 @@ namespace QuadaRo.MarketData.Interop.CAL
     /// </summary>
     class NewsStoryQueryCriteria
     {
-        private const string Delimeter = "|";
+        private const string Delimiter = "|";
 
         public string ProviderId { get; private set; }
         public string StoryId { get; private set; }
@@ -49,7 +49,7 @@ namespace QuadaRo.MarketData.Interop.CAL
         /// <returns>A string version of the a compound key represented by provider and item ids</returns>
         private static string FormatStoryId(uint providerId, ulong storyId)
         {
-            return string.Format("{0}{1}{2}", providerId, NewsStoryQueryCriteria.Delimeter, storyId);
+            return string.Format("{0}{1}{2}", providerId, NewsStoryQueryCriteria.Delimiter, storyId);
         }
     }
 }

@@ -54,8 +54,8 @@ namespace QuadaRo.MarketData.Interop.CAL
             string criterias = GenerateScanCriterias(scanAttributes.Criteria);
             string expr = $"AND 33=\"{criterias}\"";
 
-            string fields = $"{cql}{region}{universe}{included}{excluded}{expr}";
-            return fields;
+            string query = $"{cql}{region}{universe}{included}{excluded}{expr}";
+            return query;
         }
 
         public static string CqlScanIdentifiers(uint transactionID)

@@ -18,11 +18,11 @@ namespace QuadaRo.MarketData.Interop.CAL.Fundamentals
 
         public CALFundamentalsProvider(ICalConnection connection, int? timeoutSeconds = null)
         {
-            Initalize(timeoutSeconds);
+            Initialize(timeoutSeconds);
             this.connection = connection;
         }
 
-        void Initalize(int? timeoutSeconds = null)
+        void Initialize(int? timeoutSeconds = null)
         {
             defaultTimeout = TimeSpan.FromSeconds(timeoutSeconds.GetValueOrDefault() > 0 ? timeoutSeconds.Value : 15);
         }
@@ -108,7 +108,7 @@ namespace QuadaRo.MarketData.Interop.CAL.Fundamentals
 
         // Fundamentals with dates and fundamentals without dates cannot be queried in the same request.
         // So this function splits them.
-        void SeperateFundamnetalFields(IEnumerable<FundamentalField> fields, out List<FundamentalField> regularFields, out List<FundamentalField> datelessFields)
+        void SeparateFundamentalFields(IEnumerable<FundamentalField> fields, out List<FundamentalField> regularFields, out List<FundamentalField> datelessFields)
         {
             regularFields = new List<FundamentalField>();
             datelessFields = new List<FundamentalField>();
@@ -132,7 +132,7 @@ namespace QuadaRo.MarketData.Interop.CAL.Fundamentals
             List<FundamentalField> regularFields;
             List<FundamentalField> datelessFields;
 
-            SeperateFundamnetalFields(fields, out regularFields, out datelessFields);
+            SeparateFundamentalFields(fields, out regularFields, out datelessFields);
 
             var records = new List<FundamentalRecord>();
             if (regularFields.Count > 0)
