@@ -34,7 +34,7 @@ namespace QuadaRo.MarketData.Interop.CAL.Extensions
                         }
                     }
                     o.OnNext(block);
-                }, new Action<Exception>(o.OnError), new Action(o.OnCompleted));
+                }, o.OnError, o.OnCompleted);
             });
         }
 
@@ -49,7 +49,7 @@ namespace QuadaRo.MarketData.Interop.CAL.Extensions
                     {
                         o.OnCompleted();
                     }
-                }, new Action<Exception>(o.OnError), new Action(o.OnCompleted));
+                }, o.OnError, o.OnCompleted);
             });
         }
 
