@@ -17,7 +17,7 @@ namespace QuadaRo.MarketData.Common
             switch (format)
             {
                 case CALDateTimeFormat.WowLegacyDate:
-                    result = _epoch.AddSeconds((double)(value - 3000000));
+                    result = _epoch.AddSeconds(value - 3000000);
                     break;
                 case CALDateTimeFormat.OmegaDateTime:
                     result = _epoch.AddDays(value - 2);
