@@ -38,9 +38,9 @@ namespace QuadaRo.MarketData.Interop.CAL
         public static string CQLQuery(string searchString, SymbolLookupCriteria criteria, System.Globalization.CultureInfo culture, System.Globalization.RegionInfo region)
         {
             var andClause = " AND {0}=\"{1}\"";
-            var oqQuery = criteria.Type != SymbolLookupType.OptionChains && (criteria.Category == SymbolCategory.FUTUREOPTION || criteria.Category == SymbolCategory.STOCKOPTION || criteria.Category == SymbolCategory.INDEXOPTION) && criteria.ExactMatch && criteria.Field == LookupField.Symbol;
+            var isOptionSymbolQuery = criteria.Type != SymbolLookupType.OptionChains && (criteria.Category == SymbolCategory.FUTUREOPTION || criteria.Category == SymbolCategory.STOCKOPTION || criteria.Category == SymbolCategory.INDEXOPTION) && criteria.ExactMatch && criteria.Field == LookupField.Symbol;
             string query;
-            if (oqQuery)
+            if (isOptionSymbolQuery)
             {
                 query = CQLOptionSymbolQuery(searchString, criteria);
             }
