@@ -216,6 +216,7 @@ namespace QuadaRo.MarketData.Interop
 
 			var done = new ManualResetEventSlim(false);
 			int pendingIdentifierRequests = 0;
+			Exception identifierError = null;
 			
 			results.Records = observable
 				.HandleScanLimitErrors()
@@ -251,6 +252,7 @@ namespace QuadaRo.MarketData.Interop
 								},
 								exception =>
 									{
+										identifierError = exception;
 										done.Set();
 									},
 								done.Set);
@@ -267,6 +269,8 @@ namespace QuadaRo.MarketData.Interop
 
 			if (!done.Wait(defaultTimeout))
 				throw new TimeoutException("Timed out while waiting for records in ExecuteScan()");
+			if (identifierError != null)
+				throw identifierError;
 
 			results.Identifiers = new Dictionary<uint, string>(identifiers);
 

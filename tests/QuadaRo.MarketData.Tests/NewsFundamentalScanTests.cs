@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Linq;
 using QuadaRo.MarketData.Common;
 using QuadaRo.MarketData.Interop;
+using QuadaRo.MarketData.Interop.CAL;
 using QuadaRo.MarketData.Interop.CAL.Fundamentals;
 using Xunit;
 
@@ -72,6 +73,13 @@ namespace QuadaRo.MarketData.Tests
                 Assert.Equal(FundamentalField.AttributesType.Results, fields[0].Attributes);
                 Assert.Equal(FundamentalField.AttributesType.CapitalTransfer, fields[3].Attributes);
             }
+
+            using (var s = new StandIn("FROM FUNDAMENTAL", unanswered: true))
+            {
+                var started = DateTime.UtcNow;
+                Assert.Throws<TimeoutException>(() => new CALFundamentalsProvider(s.Connection, 1).GetAllFields(null, null));
+                Assert.True(DateTime.UtcNow - started < StandIn.Wait, "the provider's own timeout was not used");
+            }
         }
 
         [Fact]
@@ -128,6 +136,11 @@ namespace QuadaRo.MarketData.Tests
                 Assert.Equal(18250300m, kept.Fields["TOTALVOL"]);
                 Assert.Contains("^PE", kept.Fields.Keys);
                 Assert.Contains("DE:JPYRATE", kept.Fields.Keys);
+            }
+
+            using (var s = new StandIn("WHERE 365="))
+            {
+                Assert.Throws<CALInteropException>(() => new CALSymbolListProvider(s.Connection).ScanSymbols(new ScanDefinition()));
             }
         }
 

@@ -89,6 +89,9 @@ namespace QuadaRo.MarketData.Tests
                 Assert.Equal("594918104", quote.Fields[CALField.CUSIP]);
                 Assert.Equal(new TimeSpan(14, 30, 0), quote.Fields[CALField.DailyOpenTime]);
             }
+
+            Assert.Equal("REQUEST " + (int)CALField.Description + " FROM SYMBOL_DATA WHERE 31=\"MSFT\"",
+                FullQuoteQuery.BuildRequestQuery("MSFT", new[] { CALField.Description, CALField.PutVolume }));
         }
 
         [Fact]

@@ -100,7 +100,7 @@ namespace QuadaRo.MarketData.Interop.CAL
                 {
                     logger.Warn("Beginning ProcessQueuedItems");
 
-                    foreach (var item in workItems.GetConsumingEnumerable())
+                    foreach (var item in workItems.GetConsumingEnumerable(_token))
                     {
                         if (_token.IsCancellationRequested)
                         {
@@ -366,6 +366,7 @@ namespace QuadaRo.MarketData.Interop.CAL
                 Logger.Debug("Begin new & Initialize new ORServerConnection2");
 
                 var conn = (ORServerConnection2)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("420C2669-81A4-4F44-9A39-2389A14291C7")));
+                _connection = conn;
                 conn.InitializeEx(System.Diagnostics.Process.GetCurrentProcess().Id);
                 _version = Convert.ToUInt32(conn.GetVersionInfo());
 
@@ -409,7 +410,6 @@ namespace QuadaRo.MarketData.Interop.CAL
                     Logger.DebugFormat("End SilentConnect(...);");
                 }
 
-                _connection = conn;
                 Logger.Debug("End new & Initialize new ORServerConnection2");
 
                 if(1 != conn.IsConnected())

@@ -71,7 +71,7 @@ namespace QuadaRo.MarketData.Interop.CAL
             }
             else
             {
-                return BuildRequestQuery(symbol, FullQuoteFieldListBuilder.FieldIDsExcludingExtendedFields, customerId);                
+                return BuildRequestQuery(symbol, FullQuoteFieldListBuilder.ToFieldIdList(fields).Intersect(FullQuoteFieldListBuilder.FieldIDsExcludingExtendedFields).ToList(), customerId);                
             }
         }
         public static string BuildRequestQuery(string symbol, List<string> fields, uint customerId = 0)

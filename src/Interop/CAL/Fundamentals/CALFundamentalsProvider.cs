@@ -36,7 +36,7 @@ namespace QuadaRo.MarketData.Interop.CAL.Fundamentals
             var block = connection
                             .StartTransaction(FundamentalQuery.BuildFieldIdentifiersQuery(culture, region))
                             .Take(1)
-                            .Timeout(TimeSpan.FromSeconds(15))
+                            .Timeout(defaultTimeout)
                             .Single()
                             ;
             var list = new List<FundamentalField>();
