@@ -392,7 +392,6 @@ namespace QuadaRo.MarketData.Interop.CAL
 
                 if (conn.IsConnected() == 1)
                 {
-                    _connection = conn;
                     return;
                 }
                 else if (_username.Length == 0 || _password.Length == 0)
